@@ -356,7 +356,7 @@ public partial class MainWindow : Window
         Eye.Power = lit;
 
         TxtStatus.Text = _power
-            ? $"{FormatFreq(_freqs[_bi])}   banda {_bands[_bi].Name}   {(_bands[_bi].Mode == DemodMode.Am ? "AM" : "FM")}   segnale {_rx.SignalDb:0} dB   {_rx.Status}{(_rx.Dropped > 0 ? $"   blocchi persi: {_rx.Dropped}" : "")}"
+            ? $"{FormatFreq(_freqs[_bi])}   banda {_bands[_bi].Name}   {(_bands[_bi].Mode == Demod.AM ? "AM" : "FM")}   segnale {_rx.SignalDb:0} dB   {_rx.Status}{(_rx.Dropped > 0 ? $"   blocchi persi: {_rx.Dropped}" : "")}"
             : "Radio spenta - ruota la manopola del volume (a sinistra) per accenderla";
     }
 }
