@@ -145,6 +145,9 @@ public sealed class SdrReceiver : IDisposable
             if (RtlNative.rtlsdr_get_device_count() == 0) { Status = "Nessun RTL-SDR trovato (driver Zadig?)"; _run = false; return; }
             if (RtlNative.rtlsdr_open(out dev, 0) != 0) { Status = "Impossibile aprire l'RTL-SDR (occupato?)"; _run = false; return; }
             _dev = dev;
+            // A freshly opened device holds its own defaults (no direct sampling, no PPM correction):
+            // the cache starts from them again, so ApplyHw sends the settings to this device.
+            lock (_hwLock) { _curGain = double.NaN; _curHw = -1; _curDirect = false; _curPpm = 0; }
             RtlNative.rtlsdr_set_sample_rate(dev, (uint)SampleRate);
             int ng = RtlNative.rtlsdr_get_tuner_gains(dev, null!);
             if (ng > 0) { var g = new int[ng]; RtlNative.rtlsdr_get_tuner_gains(dev, g); _gains = g; }

@@ -130,6 +130,18 @@ public sealed class SdrReceiverTests : IDisposable
     }
 
     [Fact]
+    public void SwitchedOffAndOnAgain_HearsTheStationAgain()
+    {
+        Record(999e3 + 150e3, -150e3, Demod.AM);
+        using var rx = Start(999e3, Demod.AM, RtlModel.V4);
+        Assert.True(WaitFor(() => rx.SignalDb > -20));
+        rx.Stop();
+
+        Start(999e3, Demod.AM, RtlModel.V4, rx);
+        AssertTone(Listen());
+    }
+
+    [Fact]
     public void NoDongle_StatusSaysSo_AndReceiverIsNotRunning()
     {
         setenv("RTLSDR_IQ", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".iq"), 1);
