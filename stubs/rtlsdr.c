@@ -61,13 +61,12 @@ int rtlsdr_open(rtlsdr_dev_t **dev, uint32_t index)
 
 int rtlsdr_close(rtlsdr_dev_t *dev)
 {
-    if (!dev) return -1;
     free(dev->iq);
     free(dev);
     return 0;
 }
 
-int rtlsdr_set_sample_rate(rtlsdr_dev_t *dev, uint32_t rate) { if (!rate) return -1; dev->rate = rate; return 0; }
+int rtlsdr_set_sample_rate(rtlsdr_dev_t *dev, uint32_t rate) { dev->rate = rate; return 0; }
 int rtlsdr_set_center_freq(rtlsdr_dev_t *dev, uint32_t freq) { dev->freq = freq; return 0; }
 int rtlsdr_set_freq_correction(rtlsdr_dev_t *dev, int ppm) { dev->ppm = ppm; return 0; }
 int rtlsdr_set_tuner_gain_mode(rtlsdr_dev_t *dev, int manual) { dev->manual_gain = manual; return 0; }
@@ -96,7 +95,6 @@ static double now_seconds(void)
 int rtlsdr_read_async(rtlsdr_dev_t *dev, rtlsdr_read_async_cb_t cb, void *ctx, uint32_t buf_num, uint32_t buf_len)
 {
     (void)buf_num;
-    if (buf_len == 0) buf_len = 16 * 32 * 512;
     unsigned char *buf = malloc(buf_len);
     double start = now_seconds(), sent = 0;
     while (!dev->cancel) {

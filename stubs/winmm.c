@@ -6,7 +6,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 
-enum { MMSYSERR_NOERROR = 0, MMSYSERR_INVALHANDLE = 5 };
+enum { MMSYSERR_NOERROR = 0 };
 enum { WHDR_DONE = 1, WHDR_PREPARED = 2, WHDR_INQUEUE = 0x10 };
 
 typedef struct {
@@ -33,16 +33,14 @@ int waveOutOpen(waveout_t **handle, uintptr_t device, const void *format, uintpt
 
 int waveOutPrepareHeader(waveout_t *w, WAVEHDR *h, uint32_t size)
 {
-    (void)size;
-    if (!w) return MMSYSERR_INVALHANDLE;
+    (void)w; (void)size;
     h->dwFlags |= WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
 
 int waveOutUnprepareHeader(waveout_t *w, WAVEHDR *h, uint32_t size)
 {
-    (void)size;
-    if (!w) return MMSYSERR_INVALHANDLE;
+    (void)w; (void)size;
     h->dwFlags &= ~WHDR_PREPARED;
     return MMSYSERR_NOERROR;
 }
@@ -50,19 +48,17 @@ int waveOutUnprepareHeader(waveout_t *w, WAVEHDR *h, uint32_t size)
 int waveOutWrite(waveout_t *w, WAVEHDR *h, uint32_t size)
 {
     (void)size;
-    if (!w) return MMSYSERR_INVALHANDLE;
     if (w->out) { fwrite(h->lpData, 1, h->dwBufferLength, w->out); fflush(w->out); }
     h->dwFlags = (h->dwFlags | WHDR_DONE) & ~WHDR_INQUEUE;
     return MMSYSERR_NOERROR;
 }
 
-int waveOutPause(waveout_t *w) { return w ? MMSYSERR_NOERROR : MMSYSERR_INVALHANDLE; }
-int waveOutRestart(waveout_t *w) { return w ? MMSYSERR_NOERROR : MMSYSERR_INVALHANDLE; }
-int waveOutReset(waveout_t *w) { return w ? MMSYSERR_NOERROR : MMSYSERR_INVALHANDLE; }
+int waveOutPause(waveout_t *w) { (void)w; return MMSYSERR_NOERROR; }
+int waveOutRestart(waveout_t *w) { (void)w; return MMSYSERR_NOERROR; }
+int waveOutReset(waveout_t *w) { (void)w; return MMSYSERR_NOERROR; }
 
 int waveOutClose(waveout_t *w)
 {
-    if (!w) return MMSYSERR_INVALHANDLE;
     if (w->out) fclose(w->out);
     free(w);
     return MMSYSERR_NOERROR;
