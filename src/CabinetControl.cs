@@ -235,6 +235,7 @@ public sealed class CabinetControl : FrameworkElement
         // Seam corners are 14 px tighter than the cabinet's and never below 4, so radius 60
         // becomes 46.
         var inset = new CornerRadius(Math.Max(_radii.TopLeft - 14, 4), Math.Max(_radii.TopRight - 14, 4), Math.Max(_radii.BottomRight - 14, 4), Math.Max(_radii.BottomLeft - 14, 4));
-        dc.DrawGeometry(null, seam, Rounded(new Rect(16, 16, w - 32, h - 32), inset));
+        // The seam runs 16 px inside the edge, so a panel 32 px or less across has no room for it.
+        if (w > 32 && h > 32) dc.DrawGeometry(null, seam, Rounded(new Rect(16, 16, w - 32, h - 32), inset));
     }
 }

@@ -83,6 +83,11 @@ public sealed class DialControl : FrameworkElement
     protected override void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e)
     { _dragRow = -1; ReleaseMouseCapture(); }
 
+    // Capture can also be lost with the button still down (another window takes it); the drag
+    // ends there too.
+    protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+    { _dragRow = -1; }
+
     private void Handle(Point p)
     {
         var b = _bands[_dragRow];
@@ -209,7 +214,7 @@ public sealed class DialControl : FrameworkElement
                     [new GradientStop(Color.FromArgb(0, 0xFF, 0x78, 0x3C), 0),
                      new GradientStop(Color.FromArgb((byte)(80 * _lit), 0xFF, 0x78, 0x3C), .5),
                      new GradientStop(Color.FromArgb(0, 0xFF, 0x78, 0x3C), 1)], 0),
-                    null, new Rect(x - 7, top + 2, 14, rowH - 4));
+                    null, new Rect(x - 7, top + 2, 14, Math.Max(rowH - 4, 0)));
                 dc.DrawLine(new Pen(new SolidColorBrush(red), 2.2),
                     new Point(x, top + 2), new Point(x, top + rowH - 2));
             }

@@ -80,6 +80,11 @@ public sealed class KnobControl : FrameworkElement
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     { _drag = false; ReleaseMouseCapture(); }
 
+    // Capture can also be lost with the button still down (another window takes it); the drag
+    // ends there too.
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    { _drag = false; }
+
     protected override void OnMouseWheel(MouseWheelEventArgs e)
     {
         double step = WheelStep * (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) ? 0.1 : 1);

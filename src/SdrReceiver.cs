@@ -45,7 +45,8 @@ public sealed class SdrReceiver : IDisposable
 
     public void Start()
     {
-        if (_run) return; _run = true; _restart = false; _playing = false; Volatile.Write(ref _dropped, 0);
+        // A capture that ended on its own (an error) still holds its audio output: Stop releases it.
+        if (_run) return; Stop(); _run = true; _restart = false; _playing = false; Volatile.Write(ref _dropped, 0);
         lock (_lock) _dirty = true;
         Status = "Avvio...";
         while (_full.TryTake(out _)) { }
@@ -230,11 +231,13 @@ public sealed class SdrReceiver : IDisposable
                     Settings s; bool dirty;
                     lock (_lock) { s = _set; dirty = _dirty; }
                     // Returns true only when direct sampling must change. The capture is then
-                    // cancelled and the read loop restarts it.
+                    // cancelled and the read loop restarts it. A stale block can get here between
+                    // two captures, where the cancel finds none running: the flag is cleared again
+                    // and the settings stay dirty, so the next block asks once more.
                     if (dirty && ApplyHw(_dev, true))
                     {
                         _restart = true;
-                        RtlNative.rtlsdr_cancel_async(_dev);
+                        if (RtlNative.rtlsdr_cancel_async(_dev) != 0) _restart = false;
                         continue;
                     }
                     bool nowDirect = s.Model == RtlModel.V3Direct && s.Freq < 28.8e6;
