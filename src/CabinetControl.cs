@@ -122,7 +122,7 @@ public sealed class CabinetControl : FrameworkElement
 
         // glass-bead border: warm highlight at top-left, drop shadow at bottom-right
         var bead = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 1) };
-        bead.GradientStops.Add(new GradientStop(Color.FromArgb(150, (byte)255, (byte)235, (byte)200), 0.0));
+        bead.GradientStops.Add(new GradientStop(Color.FromArgb(150, 255, 235, 200), 0.0));
         bead.GradientStops.Add(new GradientStop(Color.FromArgb(0, 255, 255, 255), 0.4));
         bead.GradientStops.Add(new GradientStop(Color.FromArgb(0, 0, 0, 0), 0.6));
         bead.GradientStops.Add(new GradientStop(Color.FromArgb(170, 0, 0, 0), 1.0));
@@ -137,13 +137,12 @@ public sealed class CabinetControl : FrameworkElement
         // Next call below shifts all later values, so adding or reordering a call changes the
         // whole pattern.
         var r = new Random(_seed);
-        var grain = _grain;
         var lit = Mix(_light, Colors.White, 0.35);
         for (int i = 0; i < 16; i++)
         {
             double yc = r.NextDouble() * h;
             double band = 20 + r.NextDouble() * 70;
-            var col = r.NextDouble() < 0.6 ? grain : lit;
+            var col = r.NextDouble() < 0.6 ? _grain : lit;
             var g = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
             g.GradientStops.Add(new GradientStop(A(col, 0), 0.0));
             g.GradientStops.Add(new GradientStop(A(col, 22 + r.NextDouble() * 24), 0.5));
@@ -160,7 +159,7 @@ public sealed class CabinetControl : FrameworkElement
             double ph = r.NextDouble() * 6.283;
             double tilt = (r.NextDouble() - 0.5) * 0.07;
             bool dark = r.NextDouble() < 0.72;
-            var col = A(dark ? grain : lit, dark ? 20 + r.NextDouble() * 80 : 16 + r.NextDouble() * 40);
+            var col = A(dark ? _grain : lit, dark ? 20 + r.NextDouble() * 80 : 16 + r.NextDouble() * 40);
             var pen = new Pen(new SolidColorBrush(col), 0.4 + r.NextDouble() * 1.9);
             // Points run from x = -10 to w + 10 in 12 px steps, past both edges; the clip hides
             // the overrun.
@@ -178,7 +177,7 @@ public sealed class CabinetControl : FrameworkElement
             int rings = 8 + r.Next(8);
             for (int i = 1; i <= rings; i++)
             {
-                var pen = new Pen(new SolidColorBrush(A(grain, 30 + r.NextDouble() * 55)), 0.6 + r.NextDouble() * 1.2);
+                var pen = new Pen(new SolidColorBrush(A(_grain, 30 + r.NextDouble() * 55)), 0.6 + r.NextDouble() * 1.2);
                 var pts = new List<Point>();
                 // The 1.001 limit keeps u ≈ 1 despite rounding from repeated 0.1 steps, so each
                 // ring reaches both ends.
@@ -191,7 +190,7 @@ public sealed class CabinetControl : FrameworkElement
         {
             double x = r.NextDouble() * w, y = r.NextDouble() * h;
             double len = 2 + r.NextDouble() * 8;
-            dc.DrawLine(new Pen(new SolidColorBrush(A(grain, 25 + r.NextDouble() * 40)), 0.7), new Point(x, y), new Point(x + len, y + (r.NextDouble() - 0.5)));
+            dc.DrawLine(new Pen(new SolidColorBrush(A(_grain, 25 + r.NextDouble() * 40)), 0.7), new Point(x, y), new Point(x + len, y + (r.NextDouble() - 0.5)));
         }
     }
 

@@ -236,8 +236,8 @@ public partial class MainWindow : Window
         while (d is not null)
         {
             if (d is T) return true;
-            d = d is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
-                ? System.Windows.Media.VisualTreeHelper.GetParent(d)
+            d = d is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(d)
                 : LogicalTreeHelper.GetParent(d);
         }
         return false;
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnWindowMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+    private void OnWindowMouseMove(object sender, MouseEventArgs e)
     {
         if (!_full) return;
         double y = e.GetPosition(this).Y;

@@ -149,7 +149,7 @@ public sealed class SdrReceiver : IDisposable
             // A freshly opened device holds its own defaults (no direct sampling, no PPM correction):
             // the cache starts from them again, so ApplyHw sends the settings to this device.
             lock (_hwLock) { _curGain = double.NaN; _curHw = -1; _curDirect = false; _curPpm = 0; }
-            RtlNative.rtlsdr_set_sample_rate(dev, (uint)SampleRate);
+            RtlNative.rtlsdr_set_sample_rate(dev, SampleRate);
             int ng = RtlNative.rtlsdr_get_tuner_gains(dev, null!);
             if (ng > 0) { var g = new int[ng]; RtlNative.rtlsdr_get_tuner_gains(dev, g); _gains = g; }
 
@@ -344,7 +344,7 @@ public sealed class SdrReceiver : IDisposable
                     // Volume acts quadratically: 0.5 gives 0.5 × 0.5 × 2.5 = 0.625 before the
                     // start-up ramp.
                     float gain = v * v * 2.5f * Math.Min(1f, rampIq);
-                    rampIq += (aN) / 48000f / 2.5f;  // rampa ~2.5 s dopo l'accensione
+                    rampIq += (float)aN / AudioRate / 2.5f;  // rampa ~2.5 s dopo l'accensione
                     bool vintage = Vintage;
                     bool tuneMute = tuneHold > 0;
                     if (tuneHold > 0) tuneHold--;
