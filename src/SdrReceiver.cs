@@ -189,15 +189,15 @@ public sealed class SdrReceiver : IDisposable
     }
 
     // --- DSP: FIR di canale e demodulazione (AM inviluppo / FM discriminatore) poi audio ---
-    static (DecimFir a, DecimFir audio) BuildChain(Demod m)
+    static (DecimFir channel, DecimFir audio) BuildChain(Demod m)
     {
         // Both stages decimate by 5: 1 200 000 / 25 = 48 000, which must stay equal to AudioRate.
-        var stage = new DecimFir(DecimFir.LowPass(91, 90000, SampleRate), 5);          // IQ 1.2 MS/s -> 240 k S/s
+        var channel = new DecimFir(DecimFir.LowPass(91, 90000, SampleRate), 5);        // IQ 1.2 MS/s -> 240 k S/s
         int ad = 5;                                                            // -> 48 k S/s
         var audio = m == Demod.AM
             ? new DecimFir(DecimFir.LowPass(63, 6000, 240000), ad)             // canale ~6 kHz
             : new DecimFir(DecimFir.LowPass(91, 15000, 240000), ad);           // audio FM ~15 kHz
-        return (stage, audio);
+        return (channel, audio);
     }
 
     void DspLoop()
@@ -211,12 +211,12 @@ public sealed class SdrReceiver : IDisposable
             float[] aud = new float[N / 25 + 8], scr = new float[N / 25 + 8], res = new float[N / 25 + 8];
             byte[] bytes = new byte[res.Length * 4];
 
-            DecimFir? deciA = null, deciAud = null;
+            DecimFir? deciChannel = null, deciAud = null;
             Settings cur = default; bool haveCur = false, curInv = false;
-            Demod curM = Demod.AM; bool curDirect = true, opt = false;
-            float[] icI = new float[8], icQ = new float[8]; int icIdx = 0;
+            Demod curM = Demod.AM; bool curDirect = true, mirror = false;
+            float[] rotI = new float[8], rotQ = new float[8]; int rotIdx = 0;
             float prevI = 0, prevQ = 0, fmA = 0, am = 0;
-            float aFir = 0, aBq0 = 0, aBq1 = 0, rampIq = 0;
+            float lp2 = 0, hp = 0, lp1 = 0, ramp = 0;
             float smDb = -120; int glitch = 0, tuneHold = 0;
 
             while (_run)
@@ -247,7 +247,7 @@ public sealed class SdrReceiver : IDisposable
                         // state, so no filter history or FM phase from the old mode leaks into the
                         // new one.
                         var ch = BuildChain(s.Mode);
-                        deciA = ch.a; deciAud = ch.audio; curM = s.Mode;
+                        deciChannel = ch.channel; deciAud = ch.audio; curM = s.Mode;
                         prevI = prevQ = fmA = am = 0f;
                     }
                     if (!haveCur || s.Invert != curInv)
@@ -256,7 +256,7 @@ public sealed class SdrReceiver : IDisposable
                         // the rotation.
                         double sg = s.Invert ? -1 : 1;
                         for (int k = 0; k < 8; k++)
-                        { icI[k] = (float)Math.Cos(2 * Math.PI * k / 8); icQ[k] = (float)(sg * Math.Sin(2 * Math.PI * k / 8)); }
+                        { rotI[k] = (float)Math.Cos(2 * Math.PI * k / 8); rotQ[k] = (float)(sg * Math.Sin(2 * Math.PI * k / 8)); }
                     }
                     // A jump of more than 20 kHz, or a change of sampling mode, mutes one whole
                     // block to hide the retune transient.
@@ -264,7 +264,7 @@ public sealed class SdrReceiver : IDisposable
                     // Any frequency change fades the audio back in over 96 samples (2 ms at 48
                     // kHz), starting from silence.
                     if (!haveCur || s.Freq != cur.Freq) glitch = 96;
-                    opt = nowDirect && s.Freq > 14.4e6;
+                    mirror = nowDirect && s.Freq > 14.4e6;
                     curDirect = nowDirect;
                     cur = s; curInv = s.Invert; haveCur = true;
 
@@ -279,10 +279,10 @@ public sealed class SdrReceiver : IDisposable
                             // to +1.
                             float I = (d[2 * i] - 127.5f) / 127.5f;
                             float Q = (d[2 * i + 1] - 127.5f) / 127.5f;
-                            float ci = icI[icIdx], cq = icQ[icIdx];
+                            float ci = rotI[rotIdx], cq = rotQ[rotIdx];
                             // The index survives across blocks, so the rotation phase stays
                             // continuous between blocks.
-                            icIdx = (icIdx + 1) & 7;
+                            rotIdx = (rotIdx + 1) & 7;
                             fi[i] = I * ci - Q * cq;
                             fq[i] = I * cq + Q * ci;
                         }
@@ -296,10 +296,10 @@ public sealed class SdrReceiver : IDisposable
                             // In direct sampling above 14.4 MHz the hardware is tuned to 28.8 MHz
                             // minus the frequency (20 MHz becomes 8.8 MHz), which mirrors the
                             // spectrum; negating Q flips it back.
-                            fq[i] = opt ? -q : q;
+                            fq[i] = mirror ? -q : q;
                         }
                     }
-                    int sN = deciA!.Process(fi, fq, n, si, sq);
+                    int sN = deciChannel!.Process(fi, fq, n, si, sq);
                     double pw = 0; for (int i = 0; i < sN; i++) pw += si[i] * (double)si[i] + sq[i] * (double)sq[i];
                     // Mean channel power in dB, smoothed 80/20 per block. The 1e-12 floor keeps
                     // Log10 finite on silence, giving -120 dB.
@@ -326,9 +326,9 @@ public sealed class SdrReceiver : IDisposable
                         for (int i = 0; i < sN; i++)
                         {
                             float a = si[i], bq = sq[i];
-                            float reI = a * prevI + bq * prevQ;    // Re(s[n]·conj(s[n-1]))
-                            float imI = bq * prevI - a * prevQ;    // Im
-                            dfm[i] = MathF.Atan2(imI, reI) * 0.5092958f;
+                            float re = a * prevI + bq * prevQ;     // Re(s[n]·conj(s[n-1]))
+                            float im = bq * prevI - a * prevQ;     // Im
+                            dfm[i] = MathF.Atan2(im, re) * 0.5092958f;
                             prevI = a; prevQ = bq;
                         }
                         // The discriminator output is real, so zeros feed the filter's Q input.
@@ -343,8 +343,8 @@ public sealed class SdrReceiver : IDisposable
                     float v = Volume;
                     // Volume acts quadratically: 0.5 gives 0.5 × 0.5 × 2.5 = 0.625 before the
                     // start-up ramp.
-                    float gain = v * v * 2.5f * Math.Min(1f, rampIq);
-                    rampIq += (float)aN / AudioRate / 2.5f;  // rampa ~2.5 s dopo l'accensione
+                    float gain = v * v * 2.5f * Math.Min(1f, ramp);
+                    ramp += (float)aN / AudioRate / 2.5f;  // rampa ~2.5 s dopo l'accensione
                     bool vintage = Vintage;
                     bool tuneMute = tuneHold > 0;
                     if (tuneHold > 0) tuneHold--;
@@ -354,11 +354,11 @@ public sealed class SdrReceiver : IDisposable
                         if (vintage)
                         {
                             // suono valvolare: passa-alto, passa-basso (solo AM) + saturazione tubo
-                            aBq0 += 0.0157f * (x - aBq0); x -= aBq0;             // HPF ~120 Hz
+                            hp += 0.0157f * (x - hp); x -= hp;                     // HPF ~120 Hz
                             if (curM == Demod.AM)
                             {
-                                aBq1 += 0.392f * (x - aBq1);                     // LPF ~4 kHz
-                                aFir += 0.392f * (aBq1 - aFir); x = aFir;        // secondo polo LPF ~4 kHz
+                                lp1 += 0.392f * (x - lp1);                       // LPF ~4 kHz
+                                lp2 += 0.392f * (lp1 - lp2); x = lp2;            // secondo polo LPF ~4 kHz
                             }
                             // Tanh bounds vintage output to ±0.8; the plain path is clamped to ±1.
                             x = MathF.Tanh(x * gain * 1.5f) * 0.8f;              // leggera saturazione
