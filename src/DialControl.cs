@@ -133,42 +133,42 @@ public sealed class DialControl : FrameworkElement
         for (int r = 0; r < n; r++)
         {
             var b = _bands[r];
-            // cx is the cord's height, 42% of the way down the row; names sit above it, ticks and
-            // labels below.
-            double top = r * rowH, cx = top + rowH * 0.42;
+            // cordY is the cord's height, 42% of the way down the row; names sit above it, ticks
+            // and labels below.
+            double top = r * rowH, cordY = top + rowH * 0.42;
 
             // Stations in small type above the cord, alternating between two heights so
             // neighbouring names don't overlap.
-            double a(double f) => ML + (f - b.Min) / (b.Max - b.Min) * plot;
+            double XOf(double f) => ML + (f - b.Min) / (b.Max - b.Min) * plot;
             int k = 0;
             // Sorted by frequency so the two heights alternate from left to right along the cord.
             foreach (var s in _stations.Where(s => s.Hz >= b.Min && s.Hz <= b.Max).OrderBy(s => s.Hz))
             {
-                double x = a(s.Hz);
+                double x = XOf(s.Hz);
                 double ny = top + 4 + (k % 2) * 11;
                 Text(dc, s.Name, x, ny, 9.5, brush, center: true);
-                dc.DrawLine(pen, new Point(x, ny + 12), new Point(x, cx - 1));
+                dc.DrawLine(pen, new Point(x, ny + 12), new Point(x, cordY - 1));
                 k++;
             }
 
             // The cord within this band
-            dc.DrawLine(pen, new Point(ML, cx), new Point(ML + plot, cx));
+            dc.DrawLine(pen, new Point(ML, cordY), new Point(ML + plot, cordY));
             // Segments are clipped to the band and kept at least 2 px wide, so very short ones
             // still show.
             foreach (var (lo, hi) in b.Segments)
-                dc.DrawRectangle(brush, null, new Rect(a(Math.Max(lo, b.Min)), cx - 2.5,
-                    Math.Max(2, a(Math.Min(hi, b.Max)) - a(Math.Max(lo, b.Min))), 5));
+                dc.DrawRectangle(brush, null, new Rect(XOf(Math.Max(lo, b.Min)), cordY - 2.5,
+                    Math.Max(2, XOf(Math.Min(hi, b.Max)) - XOf(Math.Max(lo, b.Min))), 5));
 
             // The small tolerances keep floating-point error from dropping a tick that falls
             // exactly on Min or Max. With Min 520 000 and Minor 10 000, i starts at 52.
             for (long i = (long)Math.Ceiling(b.Min / b.Minor - 1e-9); i * b.Minor <= b.Max + 1e-6; i++)
             {
-                double f = i * b.Minor, x = a(f);
+                double f = i * b.Minor, x = XOf(f);
                 // A minor tick counts as a labelled major one when its frequency is a whole
                 // multiple of Major.
-                bool leg = Math.Abs(f / b.Major - Math.Round(f / b.Major)) < 1e-6;
-                dc.DrawLine(pen, new Point(x, cx + 3), new Point(x, cx + (leg ? 9 : 6)));
-                if (leg) Text(dc, (f / b.LabelDiv).ToString("0", System.Globalization.CultureInfo.InvariantCulture), x, cx + 20, 9.5, brush, center: true);
+                bool labelled = Math.Abs(f / b.Major - Math.Round(f / b.Major)) < 1e-6;
+                dc.DrawLine(pen, new Point(x, cordY + 3), new Point(x, cordY + (labelled ? 9 : 6)));
+                if (labelled) Text(dc, (f / b.LabelDiv).ToString("0", System.Globalization.CultureInfo.InvariantCulture), x, cordY + 20, 9.5, brush, center: true);
             }
 
             // Wavelength: a marker for each listed number of metres, at the frequency
@@ -177,20 +177,20 @@ public sealed class DialControl : FrameworkElement
             {
                 // 299 792 458 m/s divided by the wavelength; 49 m gives about 6 118 213 Hz.
                 double f = 299792458.0 / m;
-                double x = a(f);
+                double x = XOf(f);
                 // Wavelengths whose frequency falls outside the band are skipped.
                 if (f < b.Min || f > b.Max) continue;
-                dc.DrawLine(pen, new Point(x, cx - 5), new Point(x, cx));
-                Text(dc, m.ToString("0", System.Globalization.CultureInfo.InvariantCulture), x, cx + 6, 10, brush, true, true);   // always on its own tick
+                dc.DrawLine(pen, new Point(x, cordY - 5), new Point(x, cordY));
+                Text(dc, m.ToString("0", System.Globalization.CultureInfo.InvariantCulture), x, cordY + 6, 10, brush, true, true);   // always on its own tick
             }
             // "m" alone at the start of the row, on the same axis, or the numbers float.
-            if (b.Metres.Length > 0) Text(dc, "m", 6, cx + 6, 10, brush, true);
+            if (b.Metres.Length > 0) Text(dc, "m", 6, cordY + 6, 10, brush, true);
 
             // The unit at the left edge, level with the scale labels.
-            Text(dc, b.Unit, 2, cx + 20, 8.5, brush);
+            Text(dc, b.Unit, 2, cordY + 20, 8.5, brush);
 
             // The band's name in the right margin.
-            Text(dc, b.Name, w - MR + 8, cx - 12, 17, brush, true);
+            Text(dc, b.Name, w - MR + 8, cordY - 12, 17, brush, true);
 
             // The needle
             bool active = r == _active;
@@ -207,7 +207,7 @@ public sealed class DialControl : FrameworkElement
             if (active)
             {
                 // Clamped so an out-of-band frequency parks the needle at the nearer end.
-                double x = a(Math.Clamp(_freq, b.Min, b.Max));
+                double x = XOf(Math.Clamp(_freq, b.Min, b.Max));
                 Color red = Lerp(Color.FromRgb(0x50, 0x20, 0x20), Color.FromRgb(0xE0, 0x1A, 0x14), _lit);
                 // A soft glow either side of the needle, reaching alpha 80 when fully lit.
                 dc.DrawRectangle(new LinearGradientBrush(

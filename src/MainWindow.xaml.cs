@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     private readonly Band[] _bands = BandPlan.All;
     private readonly double[] _freqs;
 
-    private double _fl, _dip, _eye;
+    private double _flicker, _dip, _eye;
     private int _bi;
     private bool _ready, _updating, _power;
     private double _litTarget;
@@ -339,14 +339,14 @@ public partial class MainWindow : Window
             Dial.Lit = lit;
         }
 
-        _fl += (_rnd.NextDouble() - 0.5) * 0.045 - _fl * 0.08;
+        _flicker += (_rnd.NextDouble() - 0.5) * 0.045 - _flicker * 0.08;
 
         if (_rnd.NextDouble() < 0.012)
             _dip = 0.10 + _rnd.NextDouble() * 0.18;
         _dip *= 0.82;
 
         DialLight.Lit = lit;
-        DialLight.Flicker = Math.Clamp(0.93 + _fl - _dip, 0.55, 1.0);
+        DialLight.Flicker = Math.Clamp(0.93 + _flicker - _dip, 0.55, 1.0);
 
         // Maps -55 dB to 0 and -20 dB to 1, so -37.5 dB gives 0.5. The eye then moves 15% of the
         // way toward it each tick.
